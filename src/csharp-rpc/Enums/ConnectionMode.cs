@@ -1,0 +1,8 @@
+namespace Daldevel.Rpc.Enums
+{
+    internal enum ConnectionMode
+    {
+        Duplex,
+        Simplex
+    }
+}

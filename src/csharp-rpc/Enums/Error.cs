@@ -1,0 +1,9 @@
+namespace Daldevel.Rpc.Enums
+{
+    internal enum Error : byte
+    {
+        None,
+        UnknownInterface,
+        UnknownMethod
+    }
+}
