@@ -164,10 +164,9 @@ namespace {type.Namespace}
             AppendProxyCallback(sb, interfaceName, method.Name, @params);
 
 
-            var index = 0;
             foreach (ParameterInfo param in paramRefList)
             {
-                sb.AppendLine($"            {param.Name} = @p1[{index++}] as {GetReturnType(param.ParameterType)};");
+                sb.AppendLine($"            {param.Name} = @p1[{param.Position}] as {GetReturnType(param.ParameterType)};");
             }
 
             if (method.ReturnType.FullName != "System.Void")
