@@ -82,7 +82,10 @@ namespace Daldevel.Rpc.Rpc
 
         private void HandleRegisterMessage(ConnectedClient client, RegisterMessage message)
         {
-            interfaces.AddRange(message.Interfaces);
+            foreach (Interface targetInterface in message.Interfaces)
+            {
+                targetInterface.ID = interfaces.Add(targetInterface).ID; // The reply carries the server's IDs
+            }
 
             client.RegisteredInterfaces.SetRange(message.Interfaces.Where(i => i.Flags.HasFlag(InterfaceFlags.Implemented)).ToArray());
 
