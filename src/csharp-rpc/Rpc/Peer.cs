@@ -45,7 +45,7 @@ namespace Daldevel.Rpc.Rpc
             if (type.IsInterface)
             {
                 // Locate the previously generated proxy assembly
-                var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName.Contains(ProxyGenerator.GeneratedAssemblyName));
+                var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName.Contains(ProxyGenerator.GeneratedAssemblyName) && a.GetType(type.FullName + "Impl") != null);
                 if (asm == null)
                 {
                     // If it's not found, instantiate it at runtime
