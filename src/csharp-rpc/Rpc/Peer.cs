@@ -152,7 +152,7 @@ namespace Daldevel.Rpc.Rpc
             {
                 response = new ResultMessage(message.CallID, message.InterfaceID, message.ProcedureID, Error.UnknownInterface);
             }
-            if (!callees.HasProcedure(message.InterfaceID, message.ProcedureID))
+            else if (!callees.HasProcedure(message.InterfaceID, message.ProcedureID))
             {
                 response = new ResultMessage(message.CallID, message.InterfaceID, message.ProcedureID, Error.UnknownMethod);
             }
