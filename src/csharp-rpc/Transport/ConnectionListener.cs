@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Daldevel.Rpc.Transport
 {
@@ -36,7 +37,7 @@ namespace Daldevel.Rpc.Transport
         {
             listening = true;
             Listener.Start();
-            AcceptConnections();
+            Task.Run(AcceptConnections);
         }
 
         // Only stops accepting: the connections go on
@@ -46,7 +47,7 @@ namespace Daldevel.Rpc.Transport
             Listener.Stop();
         }
 
-        private async void AcceptConnections()
+        private async Task AcceptConnections()
         {
             while (listening)
             {
