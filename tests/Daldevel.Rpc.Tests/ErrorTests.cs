@@ -43,10 +43,14 @@ namespace Daldevel.Rpc.Tests
             server.RegisterCallee(new Calculator());
             string error = null;
             server.OnError += (s, message) => error = message;
-            var calculator = TcpClient(server).InstanciateProxy<ICalculator>();
+            var client = TcpClient(server);
+            string clientError = null;
+            client.OnError += (c, message) => clientError = message;
+            var calculator = client.InstanciateProxy<ICalculator>();
 
             Assert.Equal(0, calculator.Divide(1, 0));
             Assert.Contains("Attempted to divide by zero.", error);
+            Assert.Contains("received an error \"Exception\" from remote peer", clientError);
             Assert.Equal(3, calculator.Divide(6, 2));
         }
 

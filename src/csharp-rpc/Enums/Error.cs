@@ -4,6 +4,7 @@ namespace Daldevel.Rpc.Enums
     {
         None,
         UnknownInterface,
-        UnknownMethod
+        UnknownMethod,
+        Exception
     }
 }

@@ -186,6 +186,7 @@ namespace Daldevel.Rpc.Rpc
                     }
 
                     HandleError(errorStrBuilder.ToString());
+                    response = new ResultMessage(message.CallID, message.InterfaceID, message.ProcedureID, Error.Exception);
                 }
             }
 
