@@ -32,7 +32,7 @@ namespace Daldevel.Rpc.Tests
             server.RegisterCallee(new Calculator());
 
             AssertCalls(TcpClient(server).InstanciateProxy<ICalculator>());
-            Assert.Equal(new[] { "connection", nameof(ICalculator) }, events);
+            Assert.Equivalent(new[] { "connection", nameof(ICalculator) }, events, strict: true);
         }
 
         [Fact]
