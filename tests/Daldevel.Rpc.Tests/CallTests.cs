@@ -2,8 +2,10 @@ using Daldevel.Rpc.Rpc;
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Daldevel.Rpc.Tests
@@ -50,8 +52,11 @@ namespace Daldevel.Rpc.Tests
             {
                 var server = Open(new Server(new TcpServerSettings(IPAddress.Loopback, 0, certificate)));
                 server.RegisterCallee(new Calculator());
+                using var stalled = new TcpClient(IPAddress.Loopback.ToString(), server.Port);
 
-                AssertCalls(Open(new Client(new TcpClientSettings("localhost", IPAddress.Loopback.ToString(), server.Port))).InstanciateProxy<ICalculator>());
+                var connect = Task.Run(() => new Client(new TcpClientSettings("localhost", IPAddress.Loopback.ToString(), server.Port)));
+                Assert.True(connect.Wait(TimeSpan.FromSeconds(15)), "A peer that never sends its TLS handshake holds up the others");
+                AssertCalls(Open(connect.Result).InstanciateProxy<ICalculator>());
             }
             finally
             {

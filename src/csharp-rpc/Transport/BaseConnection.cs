@@ -34,7 +34,7 @@ namespace Daldevel.Rpc.Transport
             }
         }
 
-        private const int HandshakeTimeout = 5000;
+        internal const int HandshakeTimeout = 5000;
 
         public event Action<Message> OnMessage;
         public event Action<BaseConnection> OnStop;

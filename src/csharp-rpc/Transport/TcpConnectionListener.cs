@@ -41,7 +41,7 @@ namespace Daldevel.Rpc.Transport
             var stream = new SslStream(client.GetStream());
             try
             {
-                await stream.AuthenticateAsServerAsync(certificate);
+                await stream.AuthenticateAsServerAsync(certificate).WaitAsync(TimeSpan.FromMilliseconds(BaseConnection.HandshakeTimeout));
                 return new TcpConnection(stream);
             }
             catch (Exception)
