@@ -38,7 +38,7 @@ namespace Daldevel.Rpc.Tests
         }
 
         [Fact]
-        public void CallsOverTls()
+        public async Task CallsOverTls()
         {
             var request = new CertificateRequest("CN=localhost", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var names = new SubjectAlternativeNameBuilder();
@@ -55,8 +55,7 @@ namespace Daldevel.Rpc.Tests
                 using var stalled = new TcpClient(IPAddress.Loopback.ToString(), server.Port);
 
                 var connect = Task.Run(() => new Client(new TcpClientSettings("localhost", IPAddress.Loopback.ToString(), server.Port)));
-                Assert.True(connect.Wait(TimeSpan.FromSeconds(15)), "A peer that never sends its TLS handshake holds up the others");
-                AssertCalls(Open(connect.Result).InstanciateProxy<ICalculator>());
+                AssertCalls(Open(await connect.WaitAsync(TimeSpan.FromSeconds(15))).InstanciateProxy<ICalculator>());
             }
             finally
             {
