@@ -111,7 +111,7 @@ namespace Daldevel.Rpc.Rpc
 
             CallMessage messageCall = new CallMessage(targetInterfaceID, targetProcedureID, ArgumentSerializer.SerializeCallIn(methodInfo, parameters));
 
-            Daldevel.Rpc.Transport.BaseConnection.MessageInterceptor<ResultMessage> resultInterceptor = connection.InterceptResultMessage(messageCall.CallID);
+            BaseConnection.MessageInterceptor<ResultMessage> resultInterceptor = connection.InterceptResultMessage(messageCall.CallID);
 
             connection.Send(messageCall);
 
@@ -225,7 +225,7 @@ namespace Daldevel.Rpc.Rpc
 
         private void ResolveInterface(Type type)
         {
-            var targetInterface = GetProxyInterface(type, false);
+            GetProxyInterface(type, false);
         }
     }
 }
