@@ -16,14 +16,14 @@ namespace Daldevel.Rpc.Rpc
 {
     public abstract class Peer : IProxyCallbackHandler, ICalleeManager
     {
-        public delegate void ConnectionEventHandler(Peer client);
-        public delegate void ErrorEventHandler(Peer client, string message);
+        public delegate void ConnectionEventHandler(Peer peer);
+        public delegate void ErrorEventHandler(Peer peer, string message);
 
         public event ErrorEventHandler OnError;
 
         private readonly CalleeCollection callees = new CalleeCollection();
         internal ConnectionMode ConnectionMode { get; set; } = ConnectionMode.Duplex;
-        internal InterfaceCollection interfaces { get; private set; } = new InterfaceCollection();
+        internal InterfaceCollection Interfaces { get; private set; } = new InterfaceCollection();
 
 
         private IArgumentSerializer ArgumentSerializer { get; }
@@ -100,7 +100,7 @@ namespace Daldevel.Rpc.Rpc
             }
 
 
-            bool found = interfaces.TryGetProcedureIDs(interfaceName, procedureName, methodInfo, out ushort targetInterfaceID, out ushort targetProcedureID);
+            bool found = Interfaces.TryGetProcedureIDs(interfaceName, procedureName, methodInfo, out ushort targetInterfaceID, out ushort targetProcedureID);
 
             if (!found)
             {
@@ -205,7 +205,7 @@ namespace Daldevel.Rpc.Rpc
 
         private Interface GetProxyInterface(Type type, bool implemented)
         {
-            if (interfaces.TryGetInterface(Interface.GetInterfaceName(type), out Interface targetInterface))
+            if (Interfaces.TryGetInterface(Interface.GetInterfaceName(type), out Interface targetInterface))
             {
                 return targetInterface;
             }
@@ -219,7 +219,7 @@ namespace Daldevel.Rpc.Rpc
 
             targetInterface = Interface.CreateDefinition(type);
             targetInterface.LoadFromResponse(resolvedInterface);
-            interfaces.Set(targetInterface);
+            Interfaces.Set(targetInterface);
             return targetInterface;
         }
 

@@ -59,7 +59,7 @@ namespace Daldevel.Rpc.Rpc
         {
             Interface targetInterface = Interface.CreateDefinition(type);
 
-            interfaces.Add(targetInterface);
+            Interfaces.Add(targetInterface);
 
             return targetInterface;
         }
@@ -84,7 +84,7 @@ namespace Daldevel.Rpc.Rpc
         {
             foreach (Interface targetInterface in message.Interfaces)
             {
-                targetInterface.ID = interfaces.Add(targetInterface).ID; // The reply carries the server's IDs
+                targetInterface.ID = Interfaces.Add(targetInterface).ID; // The reply carries the server's IDs
             }
 
             client.RegisteredInterfaces.SetRange(message.Interfaces.Where(i => i.Flags.HasFlag(InterfaceFlags.Implemented)).ToArray());
