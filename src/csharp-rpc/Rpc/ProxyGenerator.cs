@@ -16,9 +16,9 @@ namespace Daldevel.Rpc.Rpc
 
         public string LastError { get; private set; }
 
-        private readonly HashSet<string> implementedAccessor = new HashSet<string>();
+        private readonly HashSet<string> implementedAccessors = new HashSet<string>();
 
-        private readonly Dictionary<string, string> returnTypes = new Dictionary<string, string>
+        private readonly Dictionary<string, string> typeNames = new Dictionary<string, string>
         {
             {"System.Void", "void"},
             {"System.String&", "string"}
@@ -26,7 +26,7 @@ namespace Daldevel.Rpc.Rpc
 
         public Assembly GetProxyAssembly(Type type)
         {
-            implementedAccessor.Clear();
+            implementedAccessors.Clear();
 
             var sb = new StringBuilder();
             string implName = $"{type.Name}Impl";
@@ -127,13 +127,13 @@ namespace {type.Namespace}
 
         private void GenerateProxyMethod(StringBuilder sb, MethodInfo method, string interfaceName)
         {
-            if (implementedAccessor.Contains(method.Name))
+            if (implementedAccessors.Contains(method.Name))
             {
                 return;
             }
 
             var paramRefList = new List<ParameterInfo>();
-            sb.Append("\r\n\r\n        public " + GetReturnType(method.ReturnType) + " " + method.Name + "(");
+            sb.Append("\r\n\r\n        public " + GetTypeName(method.ReturnType) + " " + method.Name + "(");
 
             List<string> @params = new List<string>(method.GetParameters().Length);
             foreach (ParameterInfo param in method.GetParameters())
@@ -146,8 +146,8 @@ namespace {type.Namespace}
                 }
 
                 @params.Add(isRef
-                    ? "ref " + GetReturnType(param.ParameterType) + " " + param.Name
-                    : GetReturnType(param.ParameterType) + " " + param.Name);
+                    ? "ref " + GetTypeName(param.ParameterType) + " " + param.Name
+                    : GetTypeName(param.ParameterType) + " " + param.Name);
             }
             sb.Append(string.Join(", ", @params));
 
@@ -166,12 +166,12 @@ namespace {type.Namespace}
 
             foreach (ParameterInfo param in paramRefList)
             {
-                sb.AppendLine($"            {param.Name} = @p1[{param.Position}] as {GetReturnType(param.ParameterType)};");
+                sb.AppendLine($"            {param.Name} = @p1[{param.Position}] as {GetTypeName(param.ParameterType)};");
             }
 
             if (method.ReturnType.FullName != "System.Void")
             {
-                sb.Append("            return (" + GetReturnType(method.ReturnType) + ")returnValue;");
+                sb.Append("            return (" + GetTypeName(method.ReturnType) + ")returnValue;");
             }
 
             sb.Append(@"
@@ -180,7 +180,7 @@ namespace {type.Namespace}
 
         private void GenerateProxyProperty(StringBuilder sb, PropertyInfo property, string interfaceName)
         {
-            sb.Append("\r\n\r\n        public " + GetReturnType(property.PropertyType) + " " + property.Name + "\r\n        {");
+            sb.Append("\r\n\r\n        public " + GetTypeName(property.PropertyType) + " " + property.Name + "\r\n        {");
 
             var accessors = property.GetAccessors();
 
@@ -191,7 +191,7 @@ namespace {type.Namespace}
 
             foreach (var accessor in accessors)
             {
-                implementedAccessor.Add(accessor.Name);
+                implementedAccessors.Add(accessor.Name);
 
                 var @params = new List<string>();
 
@@ -207,7 +207,7 @@ namespace {type.Namespace}
 
                 if (accessor.Name.StartsWith("get_", StringComparison.Ordinal))
                 {
-                    sb.Append("            return (" + GetReturnType(property.PropertyType) + @")returnValue;
+                    sb.Append("            return (" + GetTypeName(property.PropertyType) + @")returnValue;
 ");
                 }
 
@@ -220,17 +220,17 @@ namespace {type.Namespace}
         }");
         }
 
-        private string GetReturnType(Type type)
+        private string GetTypeName(Type type)
         {
             if (type == null || type.FullName == null)
             {
                 return string.Empty;
             }
-            if (!returnTypes.ContainsKey(type.FullName))
+            if (!typeNames.ContainsKey(type.FullName))
             {
                 return type.FullName;
             }
-            return returnTypes[type.FullName];
+            return typeNames[type.FullName];
         }
     }
 }
